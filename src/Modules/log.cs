@@ -1,0 +1,87 @@
+using Sentry;
+using Sentry.Protocol;
+using Serilog;
+using Serilog.Core;
+using Serilog.Events;
+using Serilog.Sinks.SystemConsole.Themes;
+using System;
+using System.IO;
+
+namespace Agent.Modules
+{
+    /// <summary>
+    /// Static facade over two Serilog loggers: "log" writes to console and the core file, "web"
+    /// only to a separate web file.
+    /// </summary>
+    public class Log
+    {
+        
+        private static Log _instance;
+
+        public static Log Instance
+        {
+            get
+            {
+                if (_instance == null) { _instance = new Log(); }
+                return _instance;
+            }
+        }
+
+        /// <summary>
+        /// Both files roll daily, are capped at 1 GiB each and keep 31 files, so about a month of
+        /// history per logger.
+        /// </summary>
+        private Log(string path = "./")
+        {
+            log = new LoggerConfiguration().WriteTo.Console(theme: AnsiConsoleTheme.Code).WriteTo.File(Path.Combine(path, "lcs-core-log-.txt"), LogEventLevel.Verbose,
+                                  "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}",
+                                  fileSizeLimitBytes: 1_073_741_824,
+                                  rollingInterval: RollingInterval.Day,
+                                  retainedFileCountLimit: 31).CreateLogger();
+
+            web = new LoggerConfiguration().WriteTo.File(Path.Combine(path, "lcs-web-log-.txt"), LogEventLevel.Verbose,
+                                  "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}",
+                                  fileSizeLimitBytes: 1_073_741_824,
+                                  rollingInterval: RollingInterval.Day,
+                                  retainedFileCountLimit: 31).CreateLogger();
+        }
+
+        /// <summary>
+        /// Replaces the lazily created instance; loggers made before this call keep writing to
+        /// "./", so call it before any logging.
+        /// </summary>
+        public static void Init(string log_dir)
+        {
+            _instance = new Log(log_dir);
+        }
+
+        public static void Info(string msg)
+        {
+            Instance.log.Information(msg);
+        }
+
+        public static void Error(Exception ex, string msg)
+        {
+            SentrySdk.CaptureException(ex);
+            Instance.log.Error(ex, msg);
+        }
+
+        public static void Error(Exception ex)
+        {
+            Error(ex, ex.Message);
+        }
+
+        /// <summary>
+        /// Despite the name, this reports to Sentry at Info level and logs locally at Information,
+        /// not Warning.
+        /// </summary>
+        public static void Warn(string msg)
+        {
+            Sentry.SentrySdk.CaptureMessage(msg, Sentry.Protocol.SentryLevel.Info);
+            Instance.log.Information(msg);
+        }
+
+        public readonly Serilog.Core.Logger log;
+        public readonly Serilog.Core.Logger web;
+    }
+}
