@@ -173,8 +173,8 @@ namespace Agent.Modules
 					AgentInfoService.Instance.UpdatingAudio = true;
 					if (adi == null)
 						return false;
-					var muteResult = false;
-					var defaultResult = false;
+					var muteResult = true;
+					var defaultResult = true;
 				
 					
 					var device = _controller?.GetDevice(adi.Id);
@@ -214,8 +214,7 @@ namespace Agent.Modules
 						SettingsService.Instance.UpdateSettings(settings);
 					}
 
-					// True only when both mute and default were changed here; a call that changes
-					// only volume or nothing returns false.
+					// False only when a mute or default change made here failed.
 					return muteResult && defaultResult;
 				}
 				finally

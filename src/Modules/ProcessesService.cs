@@ -1,7 +1,6 @@
 using Agent.Models;
 using Agent.Modules.Processes;
 using Agent.Modules.Settings;
-using Agent.Modules.Web.Api;
 using HTTPProtocol.Helpers;
 using Newtonsoft.Json;
 using Swan;
@@ -110,11 +109,12 @@ namespace Agent.Modules
 
         /// <summary>
         /// startWatcher is ignored here; Restart always starts with the watcher, and the result is
-        /// not saved to disk.
+        /// saved to disk as StartProcess saves it.
         /// </summary>
         public StartProcessResult RestartProcess(ProcessDescriptor pd, bool startWatcher = true)
         {
             var res = GetProcessBehaviour(pd).Restart(pd);
+            SaveProcessDescriptor(res);
             ProcessLogger.LogProcess("RestartProcess", res);
             return res;
         }

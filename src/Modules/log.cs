@@ -71,14 +71,10 @@ namespace Agent.Modules
             Error(ex, ex.Message);
         }
 
-        /// <summary>
-        /// Despite the name, this reports to Sentry at Info level and logs locally at Information,
-        /// not Warning.
-        /// </summary>
         public static void Warn(string msg)
         {
-            Sentry.SentrySdk.CaptureMessage(msg, Sentry.Protocol.SentryLevel.Info);
-            Instance.log.Information(msg);
+            Sentry.SentrySdk.CaptureMessage(msg, Sentry.Protocol.SentryLevel.Warning);
+            Instance.log.Warning(msg);
         }
 
         public readonly Serilog.Core.Logger log;

@@ -3,7 +3,6 @@ using Agent.Models;
 using Agent.Modules.VirtualDesktop;
 using EmbedIO;
 using EmbedIO.Routing;
-using HTTPProtocol.Models.VirtualDesktop;
 
 namespace Agent.Web
 {

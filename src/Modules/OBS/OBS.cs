@@ -81,7 +81,8 @@ namespace Agent.Modules.OBS
             await Task.Delay(3000);
             try
             {
-                ProcessesService.Instance.KillProcessById(_procid);
+                // No OBS launched yet: id 0 would kill the agent's own process group on Linux.
+                if (_procid != 0) ProcessesService.Instance.KillProcessById(_procid);
                 return "OBS stopped";
             }
             catch (Exception e)

@@ -1,0 +1,9 @@
+namespace Valve.VR.Model
+{
+	public class TrackedDevice
+	{
+		public uint Index { get; set; }
+		public ETrackedDeviceClass Type { get; set; }
+		public string SerialNumber { get; set; }
+	}
+}
