@@ -4,6 +4,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using Valve.VR;
 using Xunit;
 
@@ -49,6 +50,9 @@ namespace Agent.Tests
 			try
 			{
 				Assert.NotEqual(StartProcessError.None, Env.Get<StartProcessResult>("/api/steamvr/start").Error);
+				// Without SteamVR's config folder the universe can't be read: the route fails with 500.
+				SetDevices(Device(ETrackedDeviceClass.HMD, "HMD-1", 0, 0));
+				Assert.Equal(HttpStatusCode.InternalServerError, Env.Send("/api/steamvr/currentuniverse").Status);
 			}
 			finally
 			{
