@@ -22,7 +22,7 @@ namespace Agent.Tests
 	/// </summary>
 	static class Env
 	{
-		public const string Wait = "f=$(mktemp -u) && mkfifo \"$f\" && exec 3<>\"$f\" && rm \"$f\" && read -r _ <&3";
+		public const string Wait = "read -r _ <> /dev/ptmx";
 		public const string SftpUser = "agentsftp";
 		public static readonly string Root = Directory.CreateTempSubdirectory("agent-tests-").FullName;
 		public static readonly string Repo = FindRepo(AppContext.BaseDirectory);
