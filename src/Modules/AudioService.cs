@@ -197,10 +197,10 @@ namespace Agent.Modules
 					if (adi.IsDefaultDevice && !device.IsDefaultDevice)
 					{
 						// The cached MediaInfo is updated ahead of the device switch so status
-						// shows the new default at once; it throws if the loop has not yet filled
-						// it.
-						AgentInfoService.Instance.CurrentMediaInfo.CurrentPlaybackDevice = adi;
-						AgentInfoService.Instance.CurrentMediaInfo.PlaybackDevices.ForEach(d =>
+						// shows the new default at once; it is skipped if the loop has not yet
+						// filled it.
+						AgentInfoService.Instance.CurrentMediaInfo?.CurrentPlaybackDevice = adi;
+						AgentInfoService.Instance.CurrentMediaInfo?.PlaybackDevices?.ForEach(d =>
 						{
 							d.IsDefaultDevice = d.Id == adi.Id;
 						});

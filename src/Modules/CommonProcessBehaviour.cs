@@ -3,6 +3,7 @@ using Agent.Models;
 using Agent.Modules;
 using HTTPProtocol;
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using Agent.Web;
@@ -94,6 +95,13 @@ namespace Agent.Modules
                 if (alreadyRegistered != null)
                 {
                     _registry.Remove(alreadyRegistered);
+                    // Its watcher goes too, so it raises no stale stop for the replaced entry.
+                    if (_processWatchers.TryGetValue(alreadyRegistered, out var stale))
+                    {
+                        stale.OnProcessStopped -= OnProcessStopped;
+                        stale.Dispose();
+                        _processWatchers.Remove(alreadyRegistered);
+                    }
                 }
                 _registry.Add(pd);
 
@@ -110,7 +118,8 @@ namespace Agent.Modules
                     ProcessDescriptor = pd
                 };
             }
-            catch (FileNotFoundException ex)
+            // Process.Start reports a missing file as a Win32Exception with code 2 (ENOENT on Linux).
+            catch (Exception ex) when (ex is FileNotFoundException || ex is Win32Exception { NativeErrorCode: 2 })
             {
                 Log.Error(ex, "error starting process, file " + pd?.Path + " not found");
                 return new StartProcessResult

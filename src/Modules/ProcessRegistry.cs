@@ -2,6 +2,7 @@ using Agent.Models;
 using Agent.Modules.Settings;
 using Newtonsoft.Json;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -14,8 +15,8 @@ namespace Agent.Modules
     /// </summary>
     class ProcessRegistry
     {
-        // The registry itself
-        public IDictionary<Guid, ProcessDescriptor> Processes { get; } = new Dictionary<Guid, ProcessDescriptor>();
+        // The registry itself; callers enumerate it while other threads add and remove
+        public IDictionary<Guid, ProcessDescriptor> Processes { get; } = new ConcurrentDictionary<Guid, ProcessDescriptor>();
 
         // The registry is now thread safe
         private readonly object _registry = new object();
@@ -32,11 +33,11 @@ namespace Agent.Modules
         {
             foreach(var proc in FindPdInSavedFiles())
             {
-                if (CheckProcessIsActive(proc.PID, proc.Path))
+                // A second saved file with a GUID or name already loaded (a renamed descriptor) is
+                // skipped, as Add would throw on it.
+                if (CheckProcessIsActive(proc.PID, proc.Path) && !Processes.ContainsKey(proc.GUID) && !_processesByName.ContainsKey(proc.Name))
                 {
                     Processes.Add(proc.GUID, proc);
-                    // Add throws on duplicate GUID or name, for example two saved files sharing a
-                    // GUID, which would abort construction.
                     _processesByName.Add(proc.Name, proc);
                 }
             }
@@ -45,10 +46,11 @@ namespace Agent.Modules
         // Add new process to Registry
         public void Add(ProcessDescriptor pd)
         {
-            // The GUID add runs first; a duplicate name throws after it, leaving the two maps out
-            // of step.
+            // A duplicate name throws before either map changes, so the two stay in step.
             lock (_registry)
             {
+                if (_processesByName.ContainsKey(pd.Name))
+                    throw new ArgumentException("An item with the same name has already been added. Key: " + pd.Name);
                 Processes.Add(pd.GUID, pd);
                 _processesByName.Add(pd.Name, pd);
             }
@@ -65,20 +67,22 @@ namespace Agent.Modules
         }
 
         /// <summary>
-        /// Upserts by both keys; if the name changed, the old name entry is left behind.
+        /// Upserts by both keys; if the name changed, the old name entry is removed.
         /// </summary>
         public void Update(ProcessDescriptor pd)
         {
             lock (_registry)
             {
+                if (Processes.TryGetValue(pd.GUID, out var old) && old.Name != pd.Name)
+                    _processesByName.Remove(old.Name);
                 _processesByName[pd.Name] = pd;
                 Processes[pd.GUID] = pd;
             }
         }
 
         // Get Process Descriptor by name and GUID
-        public ProcessDescriptor ByName(string name) => _processesByName[name];
-        public ProcessDescriptor ByGUID(Guid guid) => Processes[guid];
+        public ProcessDescriptor ByName(string name) { lock (_registry) return _processesByName[name]; }
+        public ProcessDescriptor ByGUID(Guid guid) { lock (_registry) return Processes[guid]; }
 
         private List<ProcessDescriptor> FindPdInSavedFiles()
         {
@@ -98,7 +102,8 @@ namespace Agent.Modules
                     try
                     {
                         var res = JsonConvert.DeserializeObject<ProcessDescriptor>(json);
-                        pDs.Add(res);
+                        // An empty file or a JSON null gives no descriptor.
+                        if (res != null) pDs.Add(res);
                     }
                     catch(Exception ex)
                     {

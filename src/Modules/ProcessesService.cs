@@ -21,9 +21,9 @@ namespace Agent.Modules
         // Singleton
 
         private static ProcessesService _instance = null;
+        private static object _instanceLock = new object();
         /// <summary>
-        /// Lazy creation is not locked, so two threads hitting this first could each build a
-        /// service and a registry.
+        /// Double-checked lock so the service and its registry are built once.
         /// </summary>
         public static ProcessesService Instance 
         { 
@@ -31,7 +31,13 @@ namespace Agent.Modules
             {
                 if (_instance == null)
                 {
-                    _instance = new ProcessesService();
+                    lock (_instanceLock)
+                    {
+                        if (_instance == null)
+                        {
+                            _instance = new ProcessesService();
+                        }
+                    }
                 }
                 return _instance;
             }
@@ -216,7 +222,7 @@ namespace Agent.Modules
             {
                 try
                 {
-                    Process.GetProcessById(processId).Kill();
+                    using (var process = Process.GetProcessById(processId)) process.Kill();
                 }
                 catch (Exception e)
                 {
@@ -225,7 +231,7 @@ namespace Agent.Modules
                         Process.Start(new ProcessStartInfo(TaskKillPath, $"/F /pid {processId} /T")
                         {
                             WindowStyle = ProcessWindowStyle.Hidden
-                        });
+                        })?.Dispose();
                     }
                     catch (Exception e1)
                     {

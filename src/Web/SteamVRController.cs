@@ -188,7 +188,7 @@ namespace Agent.Web
 			{
 				try
 				{
-					global::System.Diagnostics.Process.GetProcessById(processId).Kill();
+					using (var process = global::System.Diagnostics.Process.GetProcessById(processId)) process.Kill();
 				}
 				catch (Exception ex)
 				{
@@ -200,7 +200,7 @@ namespace Agent.Web
 							string.Format("/F /pid {0} /T", processId))
 						{
 							WindowStyle = global::System.Diagnostics.ProcessWindowStyle.Hidden
-						});
+						})?.Dispose();
 					}
 					catch (Exception ex2)
 					{
@@ -282,8 +282,9 @@ namespace Agent.Web
 			}
 		}
 
-		private object _multiverseLock = new object();
-		private bool _multiverseLocked = false;
+		// Static, as each request gets its own controller.
+		private static object _multiverseLock = new object();
+		private static bool _multiverseLocked = false;
 		
 		[Route(HttpVerbs.Post, "/setmultiversedata")]
 		public async Task<bool> SetMultiverseDataAsync()

@@ -1,5 +1,7 @@
 using Agent.Models;
 using Agent.Modules;
+using Agent.Modules.Settings;
+using Newtonsoft.Json;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -22,6 +24,10 @@ namespace Agent.Tests
 			Assert.True(pd.IsRun);
 			Assert.NotEqual(Guid.Empty, pd.GUID);
 			Assert.Same(pd, service.ByName("Child"));
+			// A saved empty file, and a renamed copy of the descriptor under the same GUID, are skipped.
+			File.WriteAllText(Path.Combine(SettingsService.Instance.ConfigRoot, "LastProcessResultEmpty.json"), "");
+			File.WriteAllText(Path.Combine(SettingsService.Instance.ConfigRoot, "LastProcessResultChild2.json"),
+				JsonConvert.SerializeObject(new ProcessDescriptor { Name = "Child2", Path = pd.Path, PID = pd.PID, GUID = pd.GUID }));
 			Assert.Equal(pd.PID, new ProcessRegistry().ByGUID(pd.GUID).PID);
 
 			var firstPid = pd.PID;

@@ -4,6 +4,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Net;
 using Valve.VR;
 using Xunit;
@@ -134,7 +135,13 @@ namespace Agent.Tests
 			Assert.Equal(1, (float)written["universes"][0]["standing"]["yaw"]);
 			Env.WaitFor(() => Env.Get<ProcessDescriptor>("/api/steamvr/processdescriptor")?.PID is int pid && pid != running);
 
-			Assert.True(Env.Get<bool>("/api/steamvr/resetmultiversedata"));
+			// Each request has its own controller; a change sent while another runs is still turned away.
+			Env.UpdateSettings(s => s.MultiverseUpdateLatency = 1000);
+			var reset = Task.Run(() => Env.Get<bool>("/api/steamvr/resetmultiversedata"));
+			Env.WaitFor(() => Env.Get<ProcessDescriptor>("/api/steamvr/processdescriptor") == null);
+			Assert.False(Env.Get<bool>("/api/steamvr/setmultiversedata", new MultiverseData()));
+			Assert.True(reset.Result);
+			Env.UpdateSettings(s => s.MultiverseUpdateLatency = 100);
 			Assert.False(File.Exists(chaperone));
 			Env.Send("/api/steamvr/stop");
 			Env.WaitFor(() => Env.Get<ProcessDescriptor>("/api/steamvr/processdescriptor") == null);

@@ -52,9 +52,9 @@ namespace Agent.Modules.OBS
             // Existing copies are killed asynchronously, so the new launch may start before they
             // exit.
             KillCurrentOBS();
-            Process obs_lanch = new Process();
+            using Process obs_lanch = new Process();
             var SceneName = SettingsService.Instance.Settings.Item().ShowNameOnStream ? _withNameScene : _withoutNameScene;
-            var args = _args + " --scene " + SceneName;
+            var args = _args + " --scene \"" + SceneName + "\"";
             try
             {
 
@@ -98,6 +98,7 @@ namespace Agent.Modules.OBS
             foreach (var p in procs)
             {
                 ProcessesService.Instance.KillProcessById(p.Id);
+                p.Dispose();
             }
         }
 
