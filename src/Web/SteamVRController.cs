@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -86,7 +87,7 @@ namespace Agent.Web
 				else
 				{
 					// When we have killed StartSteamVR process, but SteamVR process itself is still running
-					KillProcessById((int) SteamVRProcessInfo.Instance.Model.ProcessId.Value);
+					KillProcessById(SteamVRProcessInfo.Instance.Model.ProcessId.Value);
 				}
 
 				if (AgentInfoService.Instance.CurrentOpenVrInfo != null)
@@ -131,7 +132,7 @@ namespace Agent.Web
 			// The room setup tool is killed before the new zero pose is written.
 			KillProcessByName(Const.Default.SteamVrRoomSetupProcessName);
 			
-			var zpd = await BodyToObjAsync<ZeroPoseData>();
+			var zeroPoseData = await BodyToObjAsync<ZeroPoseData>();
 
 			lock (_multiverseLock) 
 			{
@@ -140,8 +141,8 @@ namespace Agent.Web
 					// The flag is set inside the lock and cleared in finally, so other callers see
 					// it only while this body runs.
 					_multiverseLocked = true;
-					var hmdzp34 = OpenVrApi.Instance.SetZeroPoseAndPlayAreaWithControllers(zpd?.Area, zpd?.Bounds);
-					return hmdzp34 == null ? null : HmdMatrix34.FromHmdMatrix34_t(hmdzp34.Value);
+					var zeroPose = OpenVrApi.Instance.SetZeroPoseAndPlayAreaWithControllers(zeroPoseData?.Area, zeroPoseData?.Bounds);
+					return zeroPose == null ? null : HmdMatrix34.FromHmdMatrix34_t(zeroPose.Value);
 				}
 				finally
 				{
@@ -154,7 +155,7 @@ namespace Agent.Web
 		{
 			try
 			{
-				var processes = global::System.Diagnostics.Process.GetProcessesByName(processName);
+				var processes = Process.GetProcessesByName(processName);
 
 				if (processes.Length == 0) return;
 				
@@ -188,7 +189,7 @@ namespace Agent.Web
 			{
 				try
 				{
-					using (var process = global::System.Diagnostics.Process.GetProcessById(processId)) process.Kill();
+					using (var process = Process.GetProcessById(processId)) process.Kill();
 				}
 				catch (Exception ex)
 				{
@@ -196,18 +197,18 @@ namespace Agent.Web
 					{
 						// /T also ends child processes and /F forces it; the window is hidden so
 						// nothing shows on the venue screen.
-						global::System.Diagnostics.Process.Start(new global::System.Diagnostics.ProcessStartInfo(TaskKillPath,
+						Process.Start(new ProcessStartInfo(TaskKillPath,
 							string.Format("/F /pid {0} /T", processId))
 						{
-							WindowStyle = global::System.Diagnostics.ProcessWindowStyle.Hidden
+							WindowStyle = ProcessWindowStyle.Hidden
 						})?.Dispose();
 					}
 					catch (Exception ex2)
 					{
 						// Both errors are logged only when the direct kill and taskkill have each
 						// failed.
-						Agent.Modules.Log.Error(ex);
-						Agent.Modules.Log.Error(ex2);
+						Log.Error(ex);
+						Log.Error(ex2);
 					}
 				}
 			});
@@ -220,28 +221,28 @@ namespace Agent.Web
 			
 			KillProcessByName(Const.Default.SteamVrRoomSetupProcessName);
 			
-			var zpd = await BodyToObjAsync<ZeroPoseData>();
+			var zeroPoseData = await BodyToObjAsync<ZeroPoseData>();
 
 			lock (_multiverseLock) 
 			{
 				try
 				{
 					_multiverseLocked = true;
-					// hmdc is null when no tracked device has this serial, so the Type check
+					// device is null when no tracked device has this serial, so the Type check
 					// relies on GetDevicePose having returned null for it first.
-					var hmdc = OpenVrApi.Instance.TrackedDevices.FirstOrDefault(d => d.SerialNumber == deviceSn);
-					var hmdzp34 = OpenVrApi.Instance.GetDevicePose(deviceSn);
-					if (hmdzp34 == null) return null;
+					var device = OpenVrApi.Instance.TrackedDevices.FirstOrDefault(d => d.SerialNumber == deviceSn);
+					var zeroPose = OpenVrApi.Instance.GetDevicePose(deviceSn);
+					if (zeroPose == null) return null;
 				
 					// Only a headset pose is rotated before use; controller and tracker poses are
 					// used as read.
-					if (hmdc.Type == ETrackedDeviceClass.HMD)
+					if (device.Type == ETrackedDeviceClass.HMD)
 					{
-						hmdzp34 = HmdMatrix34Helper.RotateZeroPose(hmdzp34.Value);
+						zeroPose = HmdMatrix34Helper.RotateZeroPose(zeroPose.Value);
 					}
 
-					OpenVrApi.SetZeroPoseAndPlayArea(hmdzp34.Value, zpd?.Area, zpd?.Bounds);
-					return HmdMatrix34.FromHmdMatrix34_t(hmdzp34.Value);
+					OpenVrApi.SetZeroPoseAndPlayArea(zeroPose.Value, zeroPoseData?.Area, zeroPoseData?.Bounds);
+					return HmdMatrix34.FromHmdMatrix34_t(zeroPose.Value);
 				}
 				finally
 				{
@@ -277,7 +278,7 @@ namespace Agent.Web
 			}
 			catch (Exception ex)
 			{
-				Agent.Modules.Log.Error(ex, "Error getting multiverse");
+				Log.Error(ex, "Error getting multiverse");
 				return null;
 			}
 		}
@@ -374,36 +375,36 @@ namespace Agent.Web
 		{
 			try
 			{
-				var svrAppData =
+				var steamVrAppData =
 					new DirectoryInfo(Path.Combine(
 						Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
 						"SteamVR"));
 
 				// Each file and folder is deleted on its own, so one locked entry is logged and
 				// the rest are still removed.
-				foreach (var file in svrAppData.GetFiles())
+				foreach (var file in steamVrAppData.GetFiles())
 					try
 					{
 						file.Delete();
 					}
 					catch (Exception ex)
 					{
-						Agent.Modules.Log.Error(ex, "Error deleting file "+file?.Name);
+						Log.Error(ex, "Error deleting file "+file?.Name);
 					}
 
-				foreach (var dir in svrAppData.GetDirectories())
+				foreach (var dir in steamVrAppData.GetDirectories())
 					try
 					{
 						dir.Delete(true);
 					}
 					catch (Exception ex)
 					{
-						Agent.Modules.Log.Error(ex, "Error deleting dir "+dir?.Name);
+						Log.Error(ex, "Error deleting dir "+dir?.Name);
 					}
 			}
 			catch (Exception ex)
 			{
-				Agent.Modules.Log.Error(ex, "Error clearing steam vr appdata folder");
+				Log.Error(ex, "Error clearing steam vr appdata folder");
 			}
 		}
 		#endregion
