@@ -40,34 +40,34 @@ namespace Agent.Modules.OBS
         /// settings changes are not seen.
         /// </summary>
         string _path = SettingsService.Instance.Settings.Item().ObsPath;
-        string _obsfilename = SettingsService.Instance.Settings.Item().ObsFilename;
+        string _obsFilename = SettingsService.Instance.Settings.Item().ObsFilename;
         string _args = SettingsService.Instance.Settings.Item().ObsArgs;
         string _withNameScene = SettingsService.Instance.Settings.Item().WithNameSceneName;
         string _withoutNameScene = SettingsService.Instance.Settings.Item().WithoutNameSceneName;
 
-        int _procid;
+        int _processId;
         public OBS() { }
         public async Task<string> Launch()
         {
             // Existing copies are killed asynchronously, so the new launch may start before they
             // exit.
             KillCurrentOBS();
-            using Process obs_lanch = new Process();
-            var SceneName = SettingsService.Instance.Settings.Item().ShowNameOnStream ? _withNameScene : _withoutNameScene;
-            var args = _args + " --scene \"" + SceneName + "\"";
+            using Process obsProcess = new Process();
+            var sceneName = SettingsService.Instance.Settings.Item().ShowNameOnStream ? _withNameScene : _withoutNameScene;
+            var args = _args + " --scene \"" + sceneName + "\"";
             try
             {
 
-                obs_lanch.StartInfo.WorkingDirectory = _path;
-                obs_lanch.StartInfo.FileName = _obsfilename;
-                obs_lanch.StartInfo.Arguments = args;
-                obs_lanch.Start();
-                _procid = obs_lanch.Id;
+                obsProcess.StartInfo.WorkingDirectory = _path;
+                obsProcess.StartInfo.FileName = _obsFilename;
+                obsProcess.StartInfo.Arguments = args;
+                obsProcess.Start();
+                _processId = obsProcess.Id;
                 return "OBS started";
             }
             catch (Exception e)
             {
-                Agent.Modules.Log.Error(e, "OBS start error");
+                Log.Error(e, "OBS start error");
                 return "OBS start error";
             }
         }
@@ -82,12 +82,12 @@ namespace Agent.Modules.OBS
             try
             {
                 // No OBS launched yet: id 0 would kill the agent's own process group on Linux.
-                if (_procid != 0) ProcessesService.Instance.KillProcessById(_procid);
+                if (_processId != 0) ProcessesService.Instance.KillProcessById(_processId);
                 return "OBS stopped";
             }
             catch (Exception e)
             {
-                Agent.Modules.Log.Error(e, "OBS start error");
+                Log.Error(e, "OBS start error");
                 return "OBS stop error";
             }
         }
