@@ -70,7 +70,7 @@ namespace Agent.Modules
         /// Registry lookups throw KeyNotFoundException for unknown names or GUIDs rather than
         /// returning null.
         /// </summary>
-        public ProcessDescriptor ByName(string Name) => _registry.ByName(Name);
+        public ProcessDescriptor ByName(string name) => _registry.ByName(name);
         public ProcessDescriptor ByGUID(Guid guid) => _registry.ByGUID(guid);
 
         /// <summary>
@@ -81,9 +81,9 @@ namespace Agent.Modules
         {
             try
             {
-                System.Diagnostics.Process.GetProcessById(pid);
+                Process.GetProcessById(pid);
             }
-            catch (System.ArgumentException)
+            catch (ArgumentException)
             {
                 return false;
             }
@@ -133,31 +133,31 @@ namespace Agent.Modules
         {
             RestartRequired?.Invoke(this, EventArgs.Empty);
 
-            System.Diagnostics.Process.Start(AppDomain.CurrentDomain.FriendlyName);
+            Process.Start(AppDomain.CurrentDomain.FriendlyName);
             Environment.Exit(0);
         }
 
         internal void RestartMachine()
         {
-            System.Diagnostics.Process.Start("shutdown.exe", "-f -r -t 0");
+            Process.Start("shutdown.exe", "-f -r -t 0");
         }
 
         internal void ShutDown()
         {
-            System.Diagnostics.Process.Start("shutdown", "/s /t 0");
+            Process.Start("shutdown", "/s /t 0");
         }
 
         public void StartGameByPath(string path)
         {
-            string BuildRoot = SettingsService.Instance.Settings.Item().BuildsPath;
+            string buildRoot = SettingsService.Instance.Settings.Item().BuildsPath;
             // "*" stands in for "/" so a relative path can travel as one segment, e.g.
             // "Game*Win64*a.exe" becomes "Game/Win64/a.exe".
             path = path.Replace("*", "/");
 
             // GetFullPath resolves ".." before the containment check, so "../x.exe" is caught even
             // though it starts inside the root.
-            string target = Path.GetFullPath(Path.Combine(BuildRoot, path));
-            if (!IsInsideFolder(BuildRoot, target))
+            string target = Path.GetFullPath(Path.Combine(buildRoot, path));
+            if (!IsInsideFolder(buildRoot, target))
             {
                 throw new UnauthorizedAccessException($"path {path} is outside of the builds folder");
             }
@@ -188,15 +188,14 @@ namespace Agent.Modules
         /// </summary>
         public string KillProcessByName(string name)
         {
-            Process[] process;
-            process = Process.GetProcesses();
-            foreach (Process process1 in process)
+            var processes = Process.GetProcesses();
+            foreach (Process process in processes)
             {
-                if (process1.ProcessName == name)
+                if (process.ProcessName == name)
                 {
                     try
                     {
-                        process1.Kill();
+                        process.Kill();
                         return null;
                     }
                     catch (Exception e)
