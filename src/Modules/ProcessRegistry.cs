@@ -19,7 +19,7 @@ namespace Agent.Modules
         public IDictionary<Guid, ProcessDescriptor> Processes { get; } = new ConcurrentDictionary<Guid, ProcessDescriptor>();
 
         // The registry is now thread safe
-        private readonly object _registry = new object();
+        private readonly object _registryLock = new object();
 
         // Helper dictionary for faster search by Name
         private readonly IDictionary<string, ProcessDescriptor> _processesByName
@@ -47,7 +47,7 @@ namespace Agent.Modules
         public void Add(ProcessDescriptor pd)
         {
             // A duplicate name throws before either map changes, so the two stay in step.
-            lock (_registry)
+            lock (_registryLock)
             {
                 if (_processesByName.ContainsKey(pd.Name))
                     throw new ArgumentException("An item with the same name has already been added. Key: " + pd.Name);
@@ -59,7 +59,7 @@ namespace Agent.Modules
         // Remove process from Registry
         public void Remove(ProcessDescriptor pd)
         {
-            lock (_registry)
+            lock (_registryLock)
             {
                 Processes.Remove(pd.GUID);
                 _processesByName.Remove(pd.Name);
@@ -71,7 +71,7 @@ namespace Agent.Modules
         /// </summary>
         public void Update(ProcessDescriptor pd)
         {
-            lock (_registry)
+            lock (_registryLock)
             {
                 if (Processes.TryGetValue(pd.GUID, out var old) && old.Name != pd.Name)
                     _processesByName.Remove(old.Name);
@@ -81,13 +81,13 @@ namespace Agent.Modules
         }
 
         // Get Process Descriptor by name and GUID
-        public ProcessDescriptor ByName(string name) { lock (_registry) return _processesByName[name]; }
-        public ProcessDescriptor ByGUID(Guid guid) { lock (_registry) return Processes[guid]; }
+        public ProcessDescriptor ByName(string name) { lock (_registryLock) return _processesByName[name]; }
+        public ProcessDescriptor ByGUID(Guid guid) { lock (_registryLock) return Processes[guid]; }
 
         private List<ProcessDescriptor> FindPdInSavedFiles()
         {
             var files = Directory.GetFiles(SettingsService.Instance.ConfigRoot);
-            var pDs = new List<ProcessDescriptor>();
+            var descriptors = new List<ProcessDescriptor>();
             foreach (var file in files)
             {
                 // Matches any file containing the marker, as written by SaveProcessDescriptor;
@@ -103,7 +103,7 @@ namespace Agent.Modules
                     {
                         var res = JsonConvert.DeserializeObject<ProcessDescriptor>(json);
                         // An empty file or a JSON null gives no descriptor.
-                        if (res != null) pDs.Add(res);
+                        if (res != null) descriptors.Add(res);
                     }
                     catch(Exception ex)
                     {
@@ -112,14 +112,14 @@ namespace Agent.Modules
                 }
             }
 
-            return pDs;
+            return descriptors;
         }
 
         private bool CheckProcessIsActive(int pid, string path)
         {
             var exeName = Path.GetFileNameWithoutExtension(path);
-            var localAll = System.Diagnostics.Process.GetProcesses();
-            foreach (var proc in localAll)
+            var processes = System.Diagnostics.Process.GetProcesses();
+            foreach (var proc in processes)
             {
                 // The name check guards against Windows reusing the PID for an unrelated process
                 // after a reboot.
