@@ -74,7 +74,6 @@ namespace Agent.Modules
                 pd.IsRun = CommonProcessBehaviour.IsRunning(proc.Id);
                 // An empty GUID marks a never-registered descriptor; a set one is kept so callers
                 // can keep finding it.
-                var guid = pd.GUID;
                 if (pd.GUID.Equals(Guid.Empty))
                 {
                     pd.GUID = Guid.NewGuid();
@@ -231,13 +230,13 @@ namespace Agent.Modules
         /// </summary>
         private void OnProcessStopped(object sender, EventArgs e)
         {
-            if (sender is AppProcessWatcher appProcessInfo)
+            if (sender is AppProcessWatcher watcher)
             {
-                if (appProcessInfo.Model?.ExePath != null)
+                if (watcher.Model?.ExePath != null)
                 {
                     // FirstOrDefault on an empty match gives a default pair whose Key is null,
                     // hence the null check.
-                    var pd = _processWatchers.FirstOrDefault(pair => pair.Value == appProcessInfo)
+                    var pd = _processWatchers.FirstOrDefault(pair => pair.Value == watcher)
                         .Key;
                     if (pd != null)
                     {
