@@ -70,17 +70,17 @@ namespace Agent.Modules
 						_isPlaying = true;
 						var file = Path.Combine("Resources", "Audio", "Talmetia_TransitionMusic.wav");
 
-						using (var rdr = new AudioFileReader(file))
+						using (var reader = new AudioFileReader(file))
 						{
-							using (var ao = new WaveOutEvent())
+							using (var waveOut = new WaveOutEvent())
 							{
 
-								var vs = new FadeInOutSampleProvider(rdr, true);
-								vs.BeginFadeIn(3000);
-								ao.Init(vs);
+								var fader = new FadeInOutSampleProvider(reader, true);
+								fader.BeginFadeIn(3000);
+								waveOut.Init(fader);
 
-								ao.Play();
-								while (ao.PlaybackState == PlaybackState.Playing)
+								waveOut.Play();
+								while (waveOut.PlaybackState == PlaybackState.Playing)
 								{
 									if (!_isPlaying)
 									{
@@ -88,9 +88,9 @@ namespace Agent.Modules
 										// then fades over 5 seconds, so it ends about 15 seconds
 										// later.
 										Task.Delay(10000).Wait();
-										vs.BeginFadeOut(5000);
+										fader.BeginFadeOut(5000);
 										Task.Delay(5000).Wait();
-										ao.Stop();
+										waveOut.Stop();
 										break;
 									}
 									Task.Delay(500).Wait();
@@ -114,12 +114,11 @@ namespace Agent.Modules
 		
 		public List<AudioDeviceInfo> GetAudioDevices()
 		{
-			var ctrl = _controller;
-			if (ctrl == null) return null;
-			var acds = ctrl.GetDevices(AudioSwitcher.AudioApi.DeviceType.Playback, AudioSwitcher.AudioApi.DeviceState.Active);
-			if (acds == null) return null;
+			if (_controller == null) return null;
+			var devices = _controller.GetDevices(AudioSwitcher.AudioApi.DeviceType.Playback, AudioSwitcher.AudioApi.DeviceState.Active);
+			if (devices == null) return null;
 			
-			return acds
+			return devices
 				.Select(device => new AudioDeviceInfo()
 				{
 					IsMuted = device.IsMuted,
@@ -225,9 +224,6 @@ namespace Agent.Modules
 		}
 
 
-		#region Dispose Pattern
-
 		private static object _instanceLock = new object();
-		#endregion
 	}
 }
