@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Agent.Modules;
 using HTTPProtocol.Models;
 using HTTPProtocol.Models.SteamVR;
 
@@ -56,7 +55,7 @@ namespace Agent.Modules
 				
 				try
 				{
-					_currentOpenVrInfo = Agent.Modules.SoftwareInfo.SoftwareInfoService.GetCurrentOpenVrInfo();
+					_currentOpenVrInfo = SoftwareInfo.SoftwareInfoService.GetCurrentOpenVrInfo();
 				}
 				catch (Exception ex)
 				{
@@ -65,7 +64,7 @@ namespace Agent.Modules
 				
 				try
 				{
-					 _currentHardwareInfo= Agent.Modules.HardwareInfoService.HardwareInfoService.GetHardwareInfo();
+					_currentHardwareInfo = HardwareInfoService.HardwareInfoService.GetHardwareInfo();
 				}
 				catch (Exception ex)
 				{
