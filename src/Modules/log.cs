@@ -50,9 +50,9 @@ namespace Agent.Modules
         /// Replaces the lazily created instance; loggers made before this call keep writing to
         /// "./", so call it before any logging.
         /// </summary>
-        public static void Init(string log_dir)
+        public static void Init(string logDir)
         {
-            _instance = new Log(log_dir);
+            _instance = new Log(logDir);
         }
 
         public static void Info(string msg)
@@ -73,11 +73,11 @@ namespace Agent.Modules
 
         public static void Warn(string msg)
         {
-            Sentry.SentrySdk.CaptureMessage(msg, Sentry.Protocol.SentryLevel.Warning);
+            SentrySdk.CaptureMessage(msg, SentryLevel.Warning);
             Instance.log.Warning(msg);
         }
 
-        public readonly Serilog.Core.Logger log;
-        public readonly Serilog.Core.Logger web;
+        public readonly Logger log;
+        public readonly Logger web;
     }
 }
